@@ -1,0 +1,10 @@
+namespace VelraNor
+{
+    public class TrainingFileProcessor : BasicFileProcessor
+    {
+        public TrainingFileProcessor()
+        {
+        }
+    }
+
+}

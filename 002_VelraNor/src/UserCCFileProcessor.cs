@@ -1,0 +1,10 @@
+namespace VelraNor
+{
+    public class UserCCFileProcessor : BasicFileProcessor
+    {
+        public UserCCFileProcessor():base()
+        {
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace VelraNor
+{
+    public class UserFileProcessor : BasicFileProcessor
+    {
+        public UserFileProcessor():base()
+        {
+        }
+
+    }
+}
