@@ -17,8 +17,6 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using VelraNor.Core;
-using VelraNor.Core.Prestations;
 using Newtonsoft.Json;
 
 namespace VelraNor;

@@ -1,4 +1,5 @@
 using op = RestSharp;
+using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

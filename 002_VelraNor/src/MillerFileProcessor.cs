@@ -1,4 +1,3 @@
-using EVTALINService.Services;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -226,7 +226,7 @@ namespace VelraNor
                 }
 
                 // Facture X
-                var lFacturXBuilder = new FacturXBuilderZugferd();
+                var lFacturXBuilder = new FacturXBuilderZugferd(item.Key);
                 var zugferdInvoice = lFacturXBuilder.BuildInvoice(item.Value);
 
                 using var stream = new MemoryStream();
@@ -252,7 +252,7 @@ namespace VelraNor
         {
 
             // CONDITION TESTING
-            if (fieldDescription.ComparisonFieldType != FieldDescription.EType.None)
+            if (fieldDescription.ComparisonFieldType != FieldDescription.EType.Undefined)
             {
                 switch(fieldDescription.ComparisonFieldType)
                 {
@@ -314,7 +314,7 @@ namespace VelraNor
             String sRes = "";
             Boolean left = true;
 
-            if (fieldDescription.FieldType != FieldDescription.EType.None)
+            if (fieldDescription.FieldType != FieldDescription.EType.Undefined)
             {
                 switch (fieldDescription.FieldType)
                 {

@@ -169,7 +169,7 @@ namespace VelraNor
         }
         protected string FormatField(FieldDescription fieldDescription, Dictionary<String, String> values, DataTable dataTable, DataRow dr)
         {
-            if (fieldDescription.ComparisonType != FieldDescription.EComparisonType.Nope)
+            if (fieldDescription.ComparisonType != FieldDescription.EComparisonType.Undefined)
             {
                 switch (fieldDescription.ComparisonFieldType)
                 {
@@ -217,7 +217,7 @@ namespace VelraNor
                 }
             }
             string sformatted = "";
-            if (fieldDescription.FieldType != FieldDescription.EType.None)
+            if (fieldDescription.FieldType != FieldDescription.EType.Undefined)
             {
                 switch (fieldDescription.FieldType)
                 {

@@ -30,6 +30,7 @@ namespace VelraNor
             EmailManager = new EmailManager();
             DatabaseManager = new DatabaseManager();
             Flows = new Dictionary<String, Flow>();
+            ConnexionProfiles = new ObservableCollection<ConnexionProfile>();
         }
     }
 
