@@ -177,7 +177,7 @@ namespace VelraNor
                 catch (Exception ex)
                 {
                     flowSucceeded = false;
-                    Console.WriteLine($"Erreur lors du traitement du fichier {Name} {currentFileName} : {ex.Message}");
+                    Console.WriteLine($"Erreur lors du traitement du fichier {Name} {fileName} : {ex.Message}");
                     log.Add(new($"Error {ex}" 
                         ,LogEntry.LogLevel.Info));
 

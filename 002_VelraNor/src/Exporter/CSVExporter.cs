@@ -47,6 +47,7 @@ namespace VelraNor.Exporter
                         writer.Write(separator);
                     }
                 }
+                writer.Write("\r\n");
             }
         }
     }

@@ -88,16 +88,11 @@ namespace VelraNor.Exporter
 
                 int firstRow = itable.FirstRowUsed().RowNumber() + 1;
                 int lastRow = itable.LastRowUsed().RowNumber();
-                int inputColumn = 0;
-                string lastComponent = "";
 
                 foreach (FieldDescription fieldDescription in detailFields)
                 {
-                    if (lastComponent != fieldDescription.Component)
-                    {
-                        lastComponent = fieldDescription.Component;
-                        inputColumn += 1;
-                    }
+                    // Colonne de la table (qui commence à startsAt), colonnes vides retirées
+                    int inputColumn = startsAt + dataTable.Value.Columns.IndexOf(fieldDescription.Component);
 
                     if (fieldDescription.FieldType == FieldDescription.EType.Formula)
                     {
@@ -106,20 +101,8 @@ namespace VelraNor.Exporter
                             // Extraire le contenu entre les accolades
                             string refComponent = match.Groups[1].Value;
 
-                            int refInputColumn = 0;
-                            string refLastComponent = "";
-
-                            foreach (FieldDescription fd in detailFields)
-                            {
-                                if (refLastComponent != fd.Component)
-                                {
-                                    refLastComponent = fd.Component;
-                                    refInputColumn += 1;
-                                }
-
-                                if (fd.Component == refComponent)
-                                    return GetExcelColumnName(refInputColumn) + "{Ligne}";
-                            }
+                            if (dataTable.Value.Columns.Contains(refComponent))
+                                return GetExcelColumnName(startsAt + dataTable.Value.Columns.IndexOf(refComponent)) + "{Ligne}";
 
                             return match.Value;
                         });
