@@ -32,6 +32,7 @@ CONF
 [ -f "$ROOT/smtp-cert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj /CN=localhost \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -keyout "$ROOT/smtp-key.pem" -out "$ROOT/smtp-cert.pem" 2>/dev/null
 
+cd "$ROOT"
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
 
 up 2121 || nohup /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p 2121 -w -d "$ROOT/ftp" -u velranor -P "$PASSWORD" > "$ROOT/ftp.log" 2>&1 &
