@@ -228,12 +228,8 @@ public class ServerFlowTests
             Target = new DiskStorageLocation { TargetFolder = ws.Dir("out") },
         });
         settings.ConnexionProfiles.Add(Profile("ftp", 2121));
-        SettingsStore.Save(settings);
-        var manager = new FlowManager();
-        manager.LoadSettings();
-        manager.StartWatching();
 
-        var rows = ws.WaitForLogs(r => r.Any(l => l.FileName == "Start Watching"));
+        var rows = ws.Run(settings, r => r.Any(l => l.FileName == "Start Watching"));
 
         var row = rows.Single(l => l.FileName == "Start Watching");
         Assert.Equal(("sans-profil", "KO", (int)LogEntry.LogLevel.Error), (row.FlowName, row.Message, row.ErrorCode));

@@ -56,9 +56,14 @@ public sealed class Workspace : IDisposable
 
     /// <summary>
     /// Saves the settings as the window does, lets FlowManager load and start them, and waits for
-    /// the closing row ("Success" or "Failed") of each named file, or for the given number of rows.
+    /// the closing row ("Success" or "Failed") of each named file, or until the Logs rows meet the given condition.
     /// </summary>
     public List<LogRow> Run(Settings settings, params string[] fileNames)
+    {
+        return Run(settings, rows => fileNames.All(f => rows.Any(r => r.FileName == f && (r.Message == "Success" || r.Message == "Failed"))));
+    }
+
+    public List<LogRow> Run(Settings settings, Func<List<LogRow>, bool> done)
     {
         SettingsStore.Save(settings);
         var manager = new FlowManager();
@@ -66,7 +71,7 @@ public sealed class Workspace : IDisposable
         manager.StartWatching();
         try
         {
-            return WaitForLogs(rows => fileNames.All(f => rows.Any(r => r.FileName == f && (r.Message == "Success" || r.Message == "Failed"))));
+            return WaitForLogs(done);
         }
         finally
         {
