@@ -314,7 +314,7 @@ public class DatabaseManager
 
         try
         {
-            if (GetCC(cc.Id) == null)
+            if (GetCC(cc.Id.Trim()) == null)
             {
                 using (var connection = new SQLiteConnection($"Data Source={dbFile};Version=3;"))
                 {
@@ -355,7 +355,7 @@ public class DatabaseManager
                         (cc.Status != null ? ", Status=@Status" : "") +
                         " WHERE CCId=@CCId", connection))
                     {
-                        cmd.Parameters.AddWithValue("@CCId", cc.Id);
+                        cmd.Parameters.AddWithValue("@CCId", cc.Id.Trim());
                         cmd.Parameters.AddWithValue("@ProcessedTime", processedTime);
                         cmd.Parameters.AddWithValue("@Label", cc.Label);
                         if (cc.Description != null)
@@ -368,6 +368,8 @@ public class DatabaseManager
                     }
                 }
             }
+            // findCC relit la table au prochain appel
+            ccDict = null;
         }
         catch (Exception ex)
         {

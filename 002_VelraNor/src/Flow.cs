@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Net.Mail;
+using System.Threading;
 using System.Threading.Tasks;
 using static VelraNor.ISourceStorageLocation;
 
@@ -19,7 +20,7 @@ namespace VelraNor
         public IStreamProcessor StreamProcessor { get; set; }
         public ITargetStorageLocation Target { get; set; }
         public event NewFileDetectedEventHandler NewFileDetected;
-        private bool processing;
+        private int processing;
         public Flow()
         {
         }
@@ -52,8 +53,9 @@ namespace VelraNor
             {
                 if (DatabaseManager != null)
                 {
-                    DatabaseManager.LogProcessedFile(Name, "Start Watching", new LogEntry("KO", LogEntry.LogLevel.Error));
+                    DatabaseManager.LogProcessedFile(Name, "Start Watching", new LogEntry("KO : " + ex.Message, LogEntry.LogLevel.Error));
                 }
+                return false;
             }
 			return await Process();
         }
@@ -65,7 +67,6 @@ namespace VelraNor
                 return false;
             }
 
-            processing = false;
             Source.NewFileDetected -= newFileDetected;
             Source.StopWatching();
             if (DatabaseManager != null)
@@ -94,19 +95,18 @@ namespace VelraNor
 
         public async Task<bool> Process()
         {
-            if (processing)
+            if (Interlocked.CompareExchange(ref processing, 1, 0) != 0)
             {
                 return false;
             }
 
-            processing = true;
             try
             {
                 return await ProcessInternal();
             }
             finally
             {
-                processing = false;
+                Interlocked.Exchange(ref processing, 0);
             }
         }
 
@@ -179,7 +179,7 @@ namespace VelraNor
                     flowSucceeded = false;
                     Console.WriteLine($"Erreur lors du traitement du fichier {Name} {fileName} : {ex.Message}");
                     log.Add(new($"Error {ex}" 
-                        ,LogEntry.LogLevel.Info));
+                        ,LogEntry.LogLevel.Error));
 
                 }
 

@@ -40,7 +40,7 @@ namespace VelraNor
         public async Task<bool> putFile(String localFullPathName, string fileName, List<LogEntry> log, DatabaseManager dbm)
         {
             var options = new op.RestClientOptions(Hostname);
-            var client = new op.RestClient(options);
+            using var client = new op.RestClient(options);
             var options2 = new op.FileParameterOptions { DisableFilenameEncoding = true, DisableFilenameStar=false};
             var request = new op.RestRequest(this.TargetFolder, op.Method.Get)
                 .AddHeader("Content-Type", "multipart/form-data")

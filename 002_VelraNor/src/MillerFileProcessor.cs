@@ -31,7 +31,7 @@ namespace VelraNor
         {
             if (this.MillerArguments != null && this.MillerArguments.Length > 0)
             {
-                Process process = new Process();
+                using Process process = new Process();
                 process.StartInfo.FileName = MillerExe;
                 process.StartInfo.Arguments = this.MillerArguments;
                 process.StartInfo.RedirectStandardInput = true;
@@ -44,6 +44,9 @@ namespace VelraNor
                 process.StandardInput.Flush();
                 process.StandardInput.Close();
                 writer.Write(await output);
+                await process.WaitForExitAsync();
+                if (process.ExitCode != 0)
+                    throw new Exception("Miller a échoué avec le code " + process.ExitCode);
             } else
             {
                 basicProcessStream(reader, writer, log);

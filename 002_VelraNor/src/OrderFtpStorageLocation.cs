@@ -46,7 +46,7 @@ namespace VelraNor
 
             DateTime lDate;
             if (!DateTime.TryParse(lOrderDict[SubFolderDateField], out lDate))
-                Console.Error.WriteLine("Error converting value " + lOrderDict[SubFolderDateField]);
+                throw new Exception("Error converting value " + lOrderDict[SubFolderDateField]);
 
             var lNewFileName = lOrderDict[SubFolderField].Substring(0, Math.Min(lOrderDict[SubFolderField].Length, 15)).Replace(" ", "-")
                 + "_FACT_" + (lOrderDict["Zone privee FONCTION"] == "USAGER" ? "USA" : "DEP") + "_" + lDate.ToString("ddMMyyyy")
@@ -59,7 +59,8 @@ namespace VelraNor
             lTargetFolder = lTargetFolder + "/" + lDate.ToString("yyyy") + "/" + lDate.ToString("MM") + "/" + SanitizeFileName(lOrderDict[SubFolderField].Replace(" ", "-"));
 
             var res = await putFile(localFullPathName, lNewFileName, lTargetFolder, log);
-            dbm.UpdateOrderWithPDFInfo(orderID, DateTime.Now, lTargetFolder + "/" + lNewFileName);
+            if (res)
+                dbm.UpdateOrderWithPDFInfo(orderID, DateTime.Now, lTargetFolder + "/" + lNewFileName);
             return res;
         }
     }

@@ -281,7 +281,7 @@ namespace VelraNor
                             sformatted = d.ToString(fieldDescription.Format);
                             dr[fieldDescription.Component] = d;
                         }
-                        else if (values[fieldDescription.Field] != "")
+                        else if (values.ContainsKey(fieldDescription.Field) && values[fieldDescription.Field] != "")
                         {
                             if (!DateTime.TryParse(values[fieldDescription.Field], out d))
                                 throw new Exception("Error converting value " + values[fieldDescription.Field]);

@@ -128,7 +128,7 @@ namespace VelraNor
             var prestationDescriptions = LoadPrestationDescriptions("prestations_RenveroXLSX.json");
             SortedDictionary<String, DataTable> dataTables = xlsxProcessStream(reader, writer, log, dbm, fieldDescriptions, prestationDescriptions);
 
-            XLWorkbook wbo = new XLWorkbook();
+            using XLWorkbook wbo = new XLWorkbook();
             XLSXExporter.Export(wbo, dataTables, fieldDescriptions, true, true, 7);
             wbo.SaveAs(writer.BaseStream, true, true);
             return true;

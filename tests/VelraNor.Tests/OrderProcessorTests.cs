@@ -128,6 +128,21 @@ public class OrderProcessorTests
     }
 
     [Fact]
+    public void RenveroCsvQuotesValuesHoldingTheSeparatorOrAQuote()
+    {
+        using var ws = new Workspace();
+        ws.WriteConfig("fields_RenveroCSV.json", new[] { Field("Commande", EType.String, "NUM COMMANDE"), Field("Libelle", EType.String, "LIBELLE"), Field("Transport", EType.Float, "MONTANT_TRANSPORT") });
+        ws.WriteConfig("prestations_RenveroCSV.json", Prestations);
+        var processor = new RenveroCSVOrderFileProcessor { GroupBy = "NUM COMMANDE", Amount = "MONTANT", MinusAmount = "REMISE", Libelle = "LIBELLE", Separator = ",", Penalty = "PENALITE" };
+
+        var rows = ws.Run(ws.NewSettings(FolderFlow(ws, processor, "in", ("commandes.csv", "NUM COMMANDE;CODE PRESTATION;LIBELLE;MONTANT;REMISE|O2;TRANS;Port \"express\";12,5;|"))), "commandes.csv");
+
+        Assert.Equal("Success", Workspace.Closing(rows, "commandes.csv"));
+        Assert.Equal("Commande,Libelle,Transport,\r\nO2,\"Port \"\"express\"\"\",\"12,5\",\r\n",
+            File.ReadAllText(Path.Combine(ws.Root, "out", "commandes.csv"), Encoding.Latin1));
+    }
+
+    [Fact]
     public void RenveroXlsxWritesOneSheetPerTabWithTableTotalsAndFormulas()
     {
         using var ws = new Workspace();
@@ -153,5 +168,26 @@ public class OrderProcessorTests
         Assert.Equal(new[] { "Commande", "Transport", "Double" }, other.Range("G1:I1").Cells().Select(c => c.GetString()));
         Assert.Equal(12.5, other.Cell("H2").GetDouble());
         Assert.Equal("H2*2", other.Cell("I2").FormulaA1);
+    }
+
+    [Fact]
+    public void RenveroXlsxFormulaReferringToColumnRKeepsItsA1Reference()
+    {
+        using var ws = new Workspace();
+        // Ten constant columns put Transport in column R (the table starts in G), which R1C1 reads as a row.
+        var fields = new List<FieldDescription> { Field("Commande", EType.String, "NUM COMMANDE") };
+        fields.AddRange(Enumerable.Range(1, 10).Select(i => Field("Constante" + i, EType.Const, output: "x")));
+        fields.AddRange(new[] { Field("Transport", EType.Float, "MONTANT_TRANSPORT"), Field("Double", EType.Formula, output: "{Transport}*2") });
+        ws.WriteConfig("fields_RenveroXLSX.json", fields);
+        ws.WriteConfig("prestations_RenveroXLSX.json", Prestations);
+        var processor = new RenveroXLSXOrderFileProcessor { GroupBy = "NUM COMMANDE", Amount = "MONTANT", MinusAmount = "REMISE", Libelle = "LIBELLE", Penalty = "PENALITE" };
+
+        var rows = ws.Run(ws.NewSettings(FolderFlow(ws, processor, "in", ("commandes.csv", "NUM COMMANDE;CODE PRESTATION;LIBELLE;MONTANT;REMISE|O2;TRANS;Port;12,5;|"))), "commandes.csv");
+
+        Assert.Equal("Success", Workspace.Closing(rows, "commandes.csv"));
+        using var workbook = new XLWorkbook(Path.Combine(ws.Root, "out", "commandes.xlsx"));
+        var other = workbook.Worksheet("OTHER");
+        Assert.Equal(("Transport", 12.5), (other.Cell("R1").GetString(), other.Cell("R2").GetDouble()));
+        Assert.Equal("R2*2", other.Cell("S2").FormulaA1);
     }
 }

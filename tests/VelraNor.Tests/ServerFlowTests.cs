@@ -52,7 +52,7 @@ public class ServerFlowTests
         Assert.Equal(new[] { "lisezmoi.txt" }, Directory.GetFiles(input).Select(Path.GetFileName));
         var backup = Assert.Single(Directory.GetFiles(Path.Combine(ws.Root, "sauvegarde")));
         Assert.EndsWith("-commandes.csv", backup);
-        Assert.DoesNotContain(rows, r => r.Message == "KO");
+        Assert.DoesNotContain(rows, r => r.Message.StartsWith("KO"));
     }
 
     [Fact]
@@ -70,11 +70,14 @@ public class ServerFlowTests
             ["NUM COMMANDE"] = "C1", ["CLIENT"] = "Mairie de Saint-Denis", ["DATE"] = "03/02/2026",
             ["Zone privee FONCTION"] = "USAGER", ["TYPE FACTURE"] = "A",
         };
-        new DatabaseManager { dbFile = ws.DbFile }.AddOrUpdateOrder("C1", DateTime.Now, JsonConvert.SerializeObject(order));
+        var dbm = new DatabaseManager { dbFile = ws.DbFile };
+        dbm.AddOrUpdateOrder("C1", DateTime.Now, JsonConvert.SerializeObject(order));
+        order["DATE"] = "";
+        dbm.AddOrUpdateOrder("C2", DateTime.Now, JsonConvert.SerializeObject(order));
         var pdf = new byte[2048];
         new Random(3).NextBytes(pdf);
-        File.WriteAllBytes(Path.Combine(ws.Dir("pdf"), "FACT_C1.pdf"), pdf);
-        File.WriteAllBytes(Path.Combine(ws.Dir("pdf"), "FACT_C9.pdf"), pdf);
+        foreach (var name in new[] { "FACT_C1.pdf", "FACT_C2.pdf", "FACT_C9.pdf" })
+            File.WriteAllBytes(Path.Combine(ws.Dir("pdf"), name), pdf);
         var settings = ws.NewSettings(new Flow
         {
             Name = "factures",
@@ -84,7 +87,7 @@ public class ServerFlowTests
         });
         settings.ConnexionProfiles.Add(Profile("ftp", 2121));
 
-        var rows = ws.Run(settings, "FACT_C1.pdf", "FACT_C9.pdf");
+        var rows = ws.Run(settings, "FACT_C1.pdf", "FACT_C2.pdf", "FACT_C9.pdf");
 
         Assert.Equal("Success", Workspace.Closing(rows, "FACT_C1.pdf"));
         string remote = $"/{Run}-factures/2026/02/Mairie-de-Saint-Denis/Mairie-de-Saint_FACT_USA_03022026_C1_A.pdf";
@@ -101,6 +104,10 @@ public class ServerFlowTests
         Assert.Equal("Failed", Workspace.Closing(rows, "FACT_C9.pdf"));
         Assert.Contains(rows, r => r.FileName == "FACT_C9.pdf" && r.Message.Contains("Can't find order in processed orders"));
         Assert.True(File.Exists(Path.Combine(ws.Root, "pdf", "FACT_C9.pdf")));
+        // An order without a readable date is not filed under year 0001: the PDF stays in its folder.
+        Assert.Equal("Failed", Workspace.Closing(rows, "FACT_C2.pdf"));
+        Assert.Contains(rows, r => r.FileName == "FACT_C2.pdf" && r.Message.Contains("Error converting value"));
+        Assert.True(File.Exists(Path.Combine(ws.Root, "pdf", "FACT_C2.pdf")));
     }
 
     [Fact]
@@ -109,6 +116,7 @@ public class ServerFlowTests
         using var ws = new Workspace();
         File.WriteAllText(Path.Combine(ws.Dir("json"), "clients.csv"), "id,nom\n1,Dupont\n2,Martin\n");
         File.WriteAllText(Path.Combine(ws.Dir("brut"), "brut.csv"), "id,nom\n3,Durand\n");
+        File.WriteAllText(Path.Combine(ws.Dir("boiteux"), "boiteux.csv"), "id,nom\n4,Petit,en trop\n");
         var settings = ws.NewSettings(
             new Flow
             {
@@ -123,16 +131,27 @@ public class ServerFlowTests
                 Source = new DiskStorageLocation { SourceFolder = ws.Dir("brut"), FileExtension = ".csv", ProcessedFolder = ws.Dir("t2"), LocalBackupFolder = ws.Dir("s2") },
                 StreamProcessor = new MillerFileProcessor(),
                 Target = new DiskStorageLocation { TargetFolder = Path.Combine(ws.Root, "out2") },
+            },
+            new Flow
+            {
+                Name = "miller-erreur",
+                Source = new DiskStorageLocation { SourceFolder = ws.Dir("boiteux"), FileExtension = ".csv", ProcessedFolder = ws.Dir("t3"), LocalBackupFolder = ws.Dir("s3") },
+                StreamProcessor = new MillerFileProcessor { MillerArguments = "--icsv --ojson cat" },
+                Target = new DiskStorageLocation { TargetFolder = Path.Combine(ws.Root, "out3") },
             });
         settings.MillerExe = "mlr";
 
-        var rows = ws.Run(settings, "clients.csv", "brut.csv");
+        var rows = ws.Run(settings, "clients.csv", "brut.csv", "boiteux.csv");
 
         Assert.Equal("Success", Workspace.Closing(rows, "clients.csv"));
         var json = JArray.Parse(File.ReadAllText(Path.Combine(ws.Root, "out1", "clients.csv")));
         Assert.Equal(new[] { "Dupont", "Martin" }, json.Select(o => (string)o["nom"]));
         Assert.Equal(2, (int)json[1]["id"]);
         Assert.Equal("id,nom\n3,Durand\n", File.ReadAllText(Path.Combine(ws.Root, "out2", "brut.csv")));
+        // Miller stops on the ragged row with a non-zero exit code: the file fails and stays in its folder.
+        Assert.Equal("Failed", Workspace.Closing(rows, "boiteux.csv"));
+        Assert.False(Directory.Exists(Path.Combine(ws.Root, "out3")));
+        Assert.True(File.Exists(Path.Combine(ws.Root, "boiteux", "boiteux.csv")));
     }
 
     [Fact]
@@ -232,6 +251,6 @@ public class ServerFlowTests
         var rows = ws.Run(settings, r => r.Any(l => l.FileName == "Start Watching"));
 
         var row = rows.Single(l => l.FileName == "Start Watching");
-        Assert.Equal(("sans-profil", "KO", (int)LogEntry.LogLevel.Error), (row.FlowName, row.Message, row.ErrorCode));
+        Assert.Equal(("sans-profil", "KO : can't find profile name", (int)LogEntry.LogLevel.Error), (row.FlowName, row.Message, row.ErrorCode));
     }
 }

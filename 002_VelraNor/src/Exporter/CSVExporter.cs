@@ -35,7 +35,7 @@ namespace VelraNor.Exporter
                 }
                 foreach (DataColumn column in dt.Value.Columns)
                 {
-                    writer.Write(column.ColumnName);
+                    writer.Write(Quote(column.ColumnName, separator));
                     writer.Write(separator);
                 }
                 foreach (DataRow dr in dt.Value.Rows)
@@ -43,12 +43,22 @@ namespace VelraNor.Exporter
                     writer.Write("\r\n");
                     foreach (DataColumn column in dt.Value.Columns)
                     {
-                        writer.Write(dr[column]);
+                        writer.Write(Quote(Convert.ToString(dr[column]), separator));
                         writer.Write(separator);
                     }
                 }
                 writer.Write("\r\n");
             }
+        }
+
+        /**
+         * Met entre guillemets une valeur contenant le séparateur, un guillemet ou un saut de ligne (guillemets doublés)
+         */
+        private static string Quote(string value, string separator)
+        {
+            if ((!string.IsNullOrEmpty(separator) && value.Contains(separator)) || value.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0)
+                return "\"" + value.Replace("\"", "\"\"") + "\"";
+            return value;
         }
     }
 }

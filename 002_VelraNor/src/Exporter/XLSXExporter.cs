@@ -110,7 +110,7 @@ namespace VelraNor.Exporter
 
 
                         for (int r = firstRow; r <= lastRow; r++)
-                            ws.Cell(r, inputColumn).SetFormulaR1C1(expr.Replace("{Ligne}", r.ToString()));
+                            ws.Cell(r, inputColumn).SetFormulaA1(expr.Replace("{Ligne}", r.ToString()));
                     }
                 }
 
