@@ -1,11 +1,8 @@
-using op = RestSharp;
 using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using static System.Runtime.CompilerServices.RuntimeHelpers;
-using static System.Net.WebRequestMethods;
 
 namespace VelraNor
 {
@@ -39,16 +36,16 @@ namespace VelraNor
 
         public async Task<bool> putFile(String localFullPathName, string fileName, List<LogEntry> log, DatabaseManager dbm)
         {
-            var options = new op.RestClientOptions(Hostname);
-            using var client = new op.RestClient(options);
-            var options2 = new op.FileParameterOptions { DisableFilenameEncoding = true, DisableFilenameStar=false};
-            var request = new op.RestRequest(this.TargetFolder, op.Method.Get)
+            var options = new RestClientOptions(Hostname);
+            using var client = new RestClient(options);
+            var fileOptions = new FileParameterOptions { DisableFilenameEncoding = true, DisableFilenameStar=false};
+            var request = new RestRequest(this.TargetFolder, Method.Get)
                 .AddHeader("Content-Type", "multipart/form-data")
                 .AddParameter("user", this.Username)
                 .AddParameter("password", this.Password)
                 .AddParameter("system", this.System)
                 .AddParameter("encoding", "UTF8")
-                .AddFile("file", localFullPathName, null, options2);
+                .AddFile("file", localFullPathName, null, fileOptions);
             var response = await client.PostAsync(request);
             log.Add(new LogEntry(response.Content, LogEntry.LogLevel.Info));
             return true;
