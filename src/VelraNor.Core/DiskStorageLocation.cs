@@ -9,7 +9,7 @@ namespace VelraNor
 {
     public class DiskStorageLocation : ISourceStorageLocation, ITargetStorageLocation, IStorageLocation
     {
-        private System.Timers.Timer _ftpTimer;
+        private System.Timers.Timer _folderTimer;
 
         public string SourceFolder { get; set; }
         public string LocalBackupFolder { get; set; }
@@ -34,10 +34,10 @@ namespace VelraNor
         public bool StartWatching()
         {
             
-              _ftpTimer = new System.Timers.Timer();
-              _ftpTimer.Elapsed += OnFtpTimedEvent;
-              _ftpTimer.Interval = 30 * 1000; //30 seconds 
-              _ftpTimer.Start();
+              _folderTimer = new System.Timers.Timer();
+              _folderTimer.Elapsed += OnFolderTimedEvent;
+              _folderTimer.Interval = 30 * 1000; //30 seconds 
+              _folderTimer.Start();
 
               if (!Path.Exists(SourceFolder))
               {
@@ -47,7 +47,7 @@ namespace VelraNor
               Console.WriteLine("Surveillance du répertoire " + SourceFolder + " démarrée.");
               return true;
           }
-        private async void OnFtpTimedEvent(object source, ElapsedEventArgs e)
+        private async void OnFolderTimedEvent(object source, ElapsedEventArgs e)
         {
             try
             {
@@ -65,9 +65,9 @@ namespace VelraNor
 
         public bool StopWatching()
         {
-            if (_ftpTimer != null)
+            if (_folderTimer != null)
             {
-                _ftpTimer.Stop();
+                _folderTimer.Stop();
             }
             Console.WriteLine("Surveillance du répertoire " + SourceFolder + " arrêtée.");
             return true;
@@ -91,7 +91,7 @@ namespace VelraNor
             }
 
             string[] AllFiles = Directory.GetFiles(SourceFolder);
-            var prints = new List<string>();
+            var fileNames = new List<string>();
 
             await Task.Run(() =>
             {
@@ -99,11 +99,11 @@ namespace VelraNor
                 {
                     if (Path.GetExtension(AllFiles[i]).ToLower() == FileExtension.ToLower())
                     {
-                        prints.Add(Path.GetFileName(AllFiles[i]));
+                        fileNames.Add(Path.GetFileName(AllFiles[i]));
                     }
                 }
             });
-            return prints;
+            return fileNames;
         }
 
         public async Task<bool> putFile(string localFullPathName, string fileName, List<LogEntry> log, DatabaseManager dbm)
