@@ -178,38 +178,38 @@ namespace VelraNor
                 {
                     if (first)
                     {
-                        var CC = lValues["Zone privee CENTRE DE COUT"].Trim();
-                        var cc2 = dbm.findCC(CC);
-                        if (cc2 == null)
+                        var ccValue = lValues["Zone privee CENTRE DE COUT"].Trim();
+                        var cc = dbm.findCC(ccValue);
+                        if (cc == null)
                         {
-                            log.Add(new LogEntry("CC not found " + CC + " for order " + lValues[GroupBy], LogEntry.LogLevel.Warning));
-                            ccFound = CC;
+                            log.Add(new LogEntry("CC not found " + ccValue + " for order " + lValues[GroupBy], LogEntry.LogLevel.Warning));
+                            ccFound = ccValue;
                             ccTva = "0";
                         }
                         else
                         {
-                            ccFound = cc2.Id;
-                            if (cc2.TVACode == null || cc2.TVACode == "")
+                            ccFound = cc.Id;
+                            if (cc.TVACode == null || cc.TVACode == "")
                             {
-                                log.Add(new LogEntry("TVA code unknown for CC " + cc2.Id + " for order " + lValues[GroupBy], LogEntry.LogLevel.Warning));
+                                log.Add(new LogEntry("TVA code unknown for CC " + cc.Id + " for order " + lValues[GroupBy], LogEntry.LogLevel.Warning));
                                 ccTva = "0";
                             }
                             else
                             {
-                                ccTva = cc2.TVACode;
+                                ccTva = cc.TVACode;
                             }
                         }
 
                         lValues["CC"] = ccFound;
                         lValues["CC_TVA"] = ccTva;
 
-                        foreach (var item2 in cumulate_per_gesco_float)
+                        foreach (var cumulate in cumulate_per_gesco_float)
                         {
-                            lValues[item2.Key] = item2.Value.ToString();
+                            lValues[cumulate.Key] = cumulate.Value.ToString();
                         }
-                        foreach (var item2 in cumulate_per_gesco_date)
+                        foreach (var cumulate in cumulate_per_gesco_date)
                         {
-                            lValues[item2.Key] = item2.Value.ToString("dd/MM/yyyy");
+                            lValues[cumulate.Key] = cumulate.Value.ToString("dd/MM/yyyy");
                         }
 
                         WriteFields(writer, header_fields, lValues);

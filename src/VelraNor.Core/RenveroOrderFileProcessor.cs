@@ -62,9 +62,9 @@ namespace VelraNor
                 double val = 0;
                 if (double.TryParse(line[Amount], out val))
                     amounts[target] += val;
-                double val2 = 0;
-                if (double.TryParse(line[MinusAmount], out val2))
-                    amounts[target] -= val2;
+                double minusVal = 0;
+                if (double.TryParse(line[MinusAmount], out minusVal))
+                    amounts[target] -= minusVal;
             }
             if (filtered.Count > 1)
             {

@@ -61,10 +61,10 @@ namespace VelraNor
                     amounts[target] += val;
                     count[target]++;
                 }
-                double val2 = 0;
-                if (double.TryParse(line[MinusAmount], out val2))
+                double minusVal = 0;
+                if (double.TryParse(line[MinusAmount], out minusVal))
                 {
-                    amounts[target] -= val2;
+                    amounts[target] -= minusVal;
                     count[target]--;
                 }
                 prestationsPresentes.Add(line["CODE PRESTATION"]);
@@ -128,9 +128,9 @@ namespace VelraNor
             var prestationDescriptions = LoadPrestationDescriptions("prestations_RenveroXLSX.json");
             SortedDictionary<String, DataTable> dataTables = xlsxProcessStream(reader, writer, log, dbm, fieldDescriptions, prestationDescriptions);
 
-            using XLWorkbook wbo = new XLWorkbook();
-            XLSXExporter.Export(wbo, dataTables, fieldDescriptions, true, true, 7);
-            wbo.SaveAs(writer.BaseStream, true, true);
+            using XLWorkbook workbook = new XLWorkbook();
+            XLSXExporter.Export(workbook, dataTables, fieldDescriptions, true, true, 7);
+            workbook.SaveAs(writer.BaseStream, true, true);
             return true;
         }
     }

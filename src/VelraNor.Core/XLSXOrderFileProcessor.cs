@@ -288,16 +288,16 @@ namespace VelraNor
                 for (int i = 0; i < values.Length; i++)
                 {
                     string value = values[i].Trim();
-                    string value2 = string.Join(" ", value.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    string normalizedValue = string.Join(" ", value.Split(' ', StringSplitOptions.RemoveEmptyEntries));
                     string key = headers[i].Trim();
-                    fields[key] = value2;
-                    if (value2 != "" && key == GroupBy)
+                    fields[key] = normalizedValue;
+                    if (normalizedValue != "" && key == GroupBy)
                     {
-                        if (!orders.ContainsKey(value2))
+                        if (!orders.ContainsKey(normalizedValue))
                         {
-                            orders[value2] = new List<Dictionary<String, String>>();
+                            orders[normalizedValue] = new List<Dictionary<String, String>>();
                         }
-                        orders[value2].Add(fields);
+                        orders[normalizedValue].Add(fields);
                     }
                 }
             }
@@ -306,12 +306,12 @@ namespace VelraNor
             {
                 dealWithOrder(order.Value, prestations, log, dbm);
                 bool first = true;
-                foreach (var line2 in order.Value)
+                foreach (var orderLine in order.Value)
                 {
                     if (first)
                     {
                         first = false;
-                        WriteFields(detailFields, line2, dataTables);
+                        WriteFields(detailFields, orderLine, dataTables);
                     }
                 }
             }
