@@ -155,7 +155,7 @@ public class DatabaseManager
                 connection.Open();
                 using (var cmd = new SQLiteCommand("SELECT * FROM Orders WHERE OrderID=@OrderID", connection))
                 {
-                    cmd.Parameters.AddWithValue("@OrderID", orderID); ;
+                    cmd.Parameters.AddWithValue("@OrderID", orderID);
 
                     using (var reader = cmd.ExecuteReader())
                     {
@@ -176,7 +176,7 @@ public class DatabaseManager
 
     private TelratroCC ReadCC(SQLiteDataReader oReader)
     {
-        TelratroCC oCC = new TelratroCC
+        return new TelratroCC
         {
             Id = oReader["CCId"].ToString(),
             Label = oReader["Label"].ToString(),
@@ -186,8 +186,6 @@ public class DatabaseManager
             NewId = oReader["NewId"].ToString()
 
         };
-
-        return oCC;
     }
 
     public Dictionary<string, TelratroCC> GetCCs()
@@ -238,14 +236,13 @@ public class DatabaseManager
                 connection.Open();
                 using (var cmd = new SQLiteCommand("SELECT * FROM CCs WHERE CCId=@CCId", connection))
                 {
-                    cmd.Parameters.AddWithValue("@CCId", ccID); ;
+                    cmd.Parameters.AddWithValue("@CCId", ccID);
 
                     using (var reader = cmd.ExecuteReader())
                     {
                         if (reader.Read())
                         {
-                            TelratroCC oCC = ReadCC(reader);
-                            return oCC;
+                            return ReadCC(reader);
                         }
                     }
                 }

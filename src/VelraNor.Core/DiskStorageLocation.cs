@@ -158,7 +158,7 @@ namespace VelraNor
 
         public async Task<string> getSourceFullLocalPath(string fileName, List<LogEntry> log)
         {
-        	string localTempFile = System.IO.Path.GetTempPath()+ Guid.NewGuid().ToString() + Path.GetExtension(fileName);
+        	string localTempFile = Path.GetTempPath()+ Guid.NewGuid().ToString() + Path.GetExtension(fileName);
 
             await Task.Run(() =>
             {

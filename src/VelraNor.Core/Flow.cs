@@ -133,7 +133,7 @@ namespace VelraNor
                 bool flowSucceeded = false;
                 try
                 {
-                    String localTempFile = @"" + Path.GetTempPath() + System.Guid.NewGuid().ToString() + Path.GetExtension(fileName);
+                    String localTempFile = Path.GetTempPath() + Guid.NewGuid().ToString() + Path.GetExtension(fileName);
                     string localSourceFullPath = await Source.getSourceFullLocalPath(fileName, log);
                     log.Add(new LogEntry($"Retrieved " + localSourceFullPath + " from " + fileName
                         , LogEntry.LogLevel.Info));

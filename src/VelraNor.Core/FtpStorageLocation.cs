@@ -179,7 +179,7 @@ namespace VelraNor
             {
                 return await sGetSourceFullLocalPath(fileName, log);
             }
-            String localTempFile = @"" + Path.GetTempPath() + System.Guid.NewGuid().ToString() + Path.GetExtension(fileName);
+            String localTempFile = Path.GetTempPath() + Guid.NewGuid().ToString() + Path.GetExtension(fileName);
             using (AsyncFtpClient ftpClient = getConnexion())
             {
                 await ftpClient.AutoConnect();
@@ -262,7 +262,7 @@ namespace VelraNor
 
         public async Task<string> sGetSourceFullLocalPath(string fileName, List<LogEntry> log)
         {
-            String localTempFile = @"" + Path.GetTempPath() + System.Guid.NewGuid().ToString() + Path.GetExtension(fileName);
+            String localTempFile = Path.GetTempPath() + Guid.NewGuid().ToString() + Path.GetExtension(fileName);
             await Task.Run(() => {
                 using (SftpClient ftpClient = getSecureConnexion())
                 {

@@ -231,7 +231,7 @@ namespace VelraNor
 
                 using var stream = new MemoryStream();
                 zugferdInvoice.Save(stream, ZUGFeRDVersion.Version23, Profile.Basic);
-                String xmlContent = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+                String xmlContent = Encoding.UTF8.GetString(stream.ToArray());
                 dbm.UpdateOrderWithXMLInfo(item.Value[0][GroupBy], xmlContent);
             }
 

@@ -326,8 +326,7 @@ namespace VelraNor
             String jsonPath = Paths.ResolveConfigFile(fileName);
             if (File.Exists(jsonPath))
             {
-                List<FieldDescription> fields = JsonConvert.DeserializeObject<List<FieldDescription>>(File.ReadAllText(jsonPath));
-                return fields;
+                return JsonConvert.DeserializeObject<List<FieldDescription>>(File.ReadAllText(jsonPath));
             }
             else
             {
@@ -348,15 +347,14 @@ namespace VelraNor
                 = new char[target.GetCharCount(resultBytes, 0, resultBytes.Length)];
             target.GetChars(resultBytes, 0, resultBytes.Length, resultChars, 0);
 
-            return new String(new string(resultChars));
+            return new string(resultChars);
         }
         protected List<PrestationDescription> LoadPrestationDescriptions(string fileName)
         {
             String jsonPath = Paths.ResolveConfigFile(fileName);
             if (File.Exists(jsonPath))
             {
-                List<PrestationDescription> fields = JsonConvert.DeserializeObject<List<PrestationDescription>>(File.ReadAllText(jsonPath));
-                return fields;
+                return JsonConvert.DeserializeObject<List<PrestationDescription>>(File.ReadAllText(jsonPath));
             }
             else
             {

@@ -71,8 +71,7 @@ namespace VelraNor
                 SerializationBinder = new FlexibleTypeBinder()
             };
 
-            var returnValue = JsonConvert.DeserializeObject<Settings>(jsonText, settings);
-            return returnValue;
+            return JsonConvert.DeserializeObject<Settings>(jsonText, settings);
         }
 
         public static void Save(Settings settings)

@@ -204,7 +204,7 @@ public partial class MainWindow : Window
     /// état de surveillance d'un côté, journaux de l'autre. Si le service
     /// est injoignable, l'affichage reste tel quel.
     /// </summary>
-    private async System.Threading.Tasks.Task RefreshFromServiceAsync()
+    private async Task RefreshFromServiceAsync()
     {
         try
         {
