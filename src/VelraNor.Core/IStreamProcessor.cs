@@ -2,9 +2,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Threading.Tasks;
-using System.Reflection.PortableExecutable;
-using System.Security.Cryptography;
-using System.ComponentModel.Design;
 
 namespace VelraNor
 {

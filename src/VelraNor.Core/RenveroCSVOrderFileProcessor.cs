@@ -1,5 +1,4 @@
 using VelraNor.Exporter;
-using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,3 @@
-using ClosedXML.Excel;
-using VelraNor.Exporter;
-using VelraNor;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

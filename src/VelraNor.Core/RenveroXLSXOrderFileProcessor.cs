@@ -1,11 +1,9 @@
 using ClosedXML.Excel;
-using VelraNor;
 using VelraNor.Exporter;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
-using System.Linq;
 using System.Threading.Tasks;
 
 namespace VelraNor
