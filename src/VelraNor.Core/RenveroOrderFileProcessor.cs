@@ -333,13 +333,13 @@ namespace VelraNor
 
         protected string convertFormat(string sourceString, Encoding source, Encoding target)
         {
-            // Byte[]에 원본 문자열을 담는다.
+            // Place la chaîne d'origine dans un byte[].
             byte[] sourceBytes = source.GetBytes(sourceString);
 
-            // 인코딩을 변환한다.
+            // Convertit l'encodage.
             byte[] resultBytes = Encoding.Convert(source, target, sourceBytes);
 
-            // 변환된 값을 담을 char[]을 선언
+            // Déclare le char[] qui recevra la valeur convertie
             char[] resultChars
                 = new char[target.GetCharCount(resultBytes, 0, resultBytes.Length)];
             target.GetChars(resultBytes, 0, resultBytes.Length, resultChars, 0);
