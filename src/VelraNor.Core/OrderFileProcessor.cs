@@ -28,7 +28,7 @@ namespace VelraNor
             return "VY_" + DateTime.Now.ToString("yyyyMMdd") + "_" + DateTime.Now.ToString("HHmmss") + FileExtension;
         }
 
-        private DateOnly toFactureXDate(string iDate)
+        private DateOnly toFacturXDate(string iDate)
         {
             if (!DateTime.TryParse(iDate, out DateTime lDate))
                 Console.Error.WriteLine("Error converting value " + iDate);
